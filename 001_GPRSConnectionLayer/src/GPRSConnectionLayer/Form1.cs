@@ -72,6 +72,7 @@ namespace GPRSConnectionLayer
             // Running the accept loop on its own thread keeps the blocking AcceptSocket call off
             // the form's UI thread.
             main_thread = new Thread(new ThreadStart(MainThread));  
+            main_thread.IsBackground = true;    // Ends with the window.
             main_thread.Start();
         }
 
@@ -98,6 +99,7 @@ namespace GPRSConnectionLayer
 
                     // The socket travels as the thread argument and is cast back in
                     // DeviceConnectionThread.
+                    device_thread.IsBackground = true;
                     device_thread.Start(connection);
                 }
                 catch (Exception e)
