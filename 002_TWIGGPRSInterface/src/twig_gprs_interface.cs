@@ -154,7 +154,10 @@ namespace TWIG_GPRS_Interface
             {
                 if (device_file_ok)
                 {
+                    // The device's own message gives its current connection, not the stored one.
+                    string current_connection_id = gprsConnectionId;
                     ReadData(gprsFixedDeviceId);
+                    gprsConnectionId = current_connection_id;
                     WriteData(gprsFixedDeviceId);
                 }
                 if (message_pending == true) {
