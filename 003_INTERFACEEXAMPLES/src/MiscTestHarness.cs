@@ -17,6 +17,7 @@ namespace INTERFACE_EXAMPLES
             twiggprsinterface_to_gprs_api_example = new TWIGGPRSInterface_to_GPRS_API_example();
             
             GPRS_to_TWIGGPRSInterface_API_example obj3 = new GPRS_to_TWIGGPRSInterface_API_example();
+            UI_to_TWIGGPRSInterface_API_example obj4 = new UI_to_TWIGGPRSInterface_API_example();
             ConsoleKeyInfo key = Console.ReadKey();
         }
     }
