@@ -2,7 +2,6 @@
  * Listens for the interface layer's "SendGPRSMessageReq" signals and sends each message, as
  * ASCII text, on the socket of the device connection whose id the signal names.
  */
-using System;
 using System.Collections;
 using System.Net.Sockets;
 using System.Text;
