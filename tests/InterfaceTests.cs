@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using TWIG_GPRS_Interface;
 using Xunit;
 
@@ -71,11 +72,38 @@ namespace Tests
         }
 
         [Fact]
-        public void WrongCodeKeyIsRefusedWithoutUISignal()
+        public void InvalidMessagesAreRefusedWithoutUISignal()
         {
             FromDevice("3", "BENR,1234,358123456789,08637860,#!TRG#,0001,nnn");
             AssertLastSent("3", "BENR,0000,##,1001,159");
             Assert.Empty(uiSignals);
+
+            FromDevice("3", "BENR,0000,358123456789,08637860,#!TRG#,0001,nnn");
+            FromDevice("3", "BENR,0000,358123456789,08637860,#!TRG#,0001,nnn#");
+            AssertLastSent("3", "BENR,0000,##,1001,159");
+            FromDevice("3", "BENR,0000,358123456789,08637860,#!TRG#,00");
+            AssertLastSent("3", "BENR,0000,##,1001,159");
+            Assert.Single(uiSignals);
+        }
+
+        [Fact]
+        public void AMessageIsParsedWholeBeforeAnotherDevicesMessage()
+        {
+            Thread otherDevice = null;
+            twiggprsinterface.newgprsmessage.newgprsmessageeventhandler += (sender, e) =>
+            {
+                if (otherDevice == null)
+                {
+                    otherDevice = new Thread(() => FromDevice("2", "BENR,0000,358000000002,08600002,#!LOC#,0001,nnn"));
+                    otherDevice.Start();
+                    otherDevice.Join(1000);
+                }
+            };
+            FromDevice("1", "BENR,0000,358123456789,08637860,#!TRG#,0001,nnn");
+            otherDevice.Join();
+            Assert.Equal("08637860", uiSignals[0].gprsFixedDeviceId);
+            Assert.Equal("!TRG", uiSignals[0].mptpMessage);
+            Assert.Equal("08600002", uiSignals[1].gprsFixedDeviceId);
         }
 
         [Fact]

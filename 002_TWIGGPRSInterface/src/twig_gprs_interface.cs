@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace TWIG_GPRS_Interface
 {
@@ -97,6 +98,8 @@ namespace TWIG_GPRS_Interface
             newuimessage.NotifyNewUIMessage(e);
             Console.WriteLine(" EXIT TWIGGPRSInterface_TO_UIAPI");
         }
+        // One message at a time: the device threads and the UI share this instance's fields.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UI_TO_TWIGGPRSInterfaceAPI(UI_SIGNAL_PARAMS signal_params)
         {
             gprsFixedDeviceId = signal_params.gprsFixedDeviceId;
@@ -212,6 +215,7 @@ namespace TWIG_GPRS_Interface
             return gprsMessage;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SendGprsMessage(string mptpMessage, bool ui_message_pending, int message_type)
         {
             this.ui_message_pending = ui_message_pending;
@@ -251,26 +255,33 @@ namespace TWIG_GPRS_Interface
         private void ProcessMessage()
         {
             Console.WriteLine("\nENTER processMessage");
+            header_id = null;   // A message that is not read below is not valid.
+            code_key = null;
             char[] delimeter = {'#'};
             string[] part_split1 = gprsMessage.Split(delimeter);
             int part_count1 = part_split1.GetLength(0);
             Console.WriteLine(" part_count1={0}", part_count1);
+            if (part_count1 != 3)
+            {
+                Console.WriteLine("EXIT processMessage");
+                return;
+            }
 
             char[] delimeter2 = {','};
             string[] header_parts = part_split1[0].Split(delimeter2);
             Console.WriteLine(" header_parts={0}", header_parts);
-            Console.WriteLine(" header_parts={0},{1},{2},{3},{4}", header_parts[0], header_parts[1], header_parts[2], header_parts[3], header_parts[4]);
+            Console.WriteLine(" header_parts={0}", string.Join(",", header_parts));
 
             Console.WriteLine(" message={0}", part_split1[1]);
 
             string[] post_part_split = part_split1[2].Split(delimeter2);
             int post_part_count = post_part_split.GetLength(0);
             Console.WriteLine(" post_part_count={0}", post_part_count);
-            Console.WriteLine(" post_parts={0},{1},{2}", post_part_split[0], post_part_split[1], post_part_split[2]);
+            Console.WriteLine(" post_parts={0}", string.Join(",", post_part_split));
 
             if (gprsMessage.Length > 0) 
             {
-                if (part_count1 == 3) 
+                if ((part_count1 == 3) && (header_parts.Length > 3) && (post_part_count > 2)) 
                 {
                     header_id = header_parts[0];
                     code_key =  header_parts[1];
@@ -298,6 +309,7 @@ namespace TWIG_GPRS_Interface
             Console.WriteLine("EXIT processMessage");
         }
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ParseGprsMessage(string gprsConnectionId, string gprsMessage)
         {
             Console.WriteLine("ENTER ParseGprsMessage");
