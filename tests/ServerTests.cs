@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
@@ -14,7 +15,8 @@ namespace Tests
         {
             using (Process server = BuiltPrograms.Start("GPRSConnectionLayer.exe", BuiltPrograms.NewDirectory()))
             {
-                server.OutputDataReceived += (sender, e) => { };
+                List<string> output = new List<string>();
+                server.OutputDataReceived += (sender, e) => { lock (output) output.Add(e.Data); };
                 server.BeginOutputReadLine();
                 try
                 {
@@ -26,6 +28,9 @@ namespace Tests
                             Exchange(stream, "BENR,0000,358123456789,08637860,#!TRG#,0001,nnn"));
                         Assert.Equal("BENR,0000,##,1001,159",
                             Exchange(stream, "XXXX,0000,358123456789,08637860,#!TRG#,0001,nnn"));
+                        Assert.Equal("BENR,0000,##,1000,158",
+                            Exchange(stream, "BENR,0000,358123456789,08637860,#!LOC+51.5#,0001,nnn"));
+                        Assert.True(SpinWait.SpinUntil(() => { lock (output) return output.Contains(" message=!LOC+51.5"); }, 30000));
                     }
                 }
                 finally

@@ -37,7 +37,7 @@ namespace GPRSConnectionLayer
 
         /// <summary>
         /// Parallel to connectionId_2_socket: entry i here is the socket whose id is entry i there,
-        /// so both lists must always be added to and removed from together.
+        /// so both lists must always be added to and removed from together, under a lock on sockets.
         /// </summary>
         public ArrayList sockets = new ArrayList();
         public ArrayList connectionId_2_socket = new ArrayList();
@@ -56,8 +56,9 @@ namespace GPRSConnectionLayer
             GPRSEventListener listener = new GPRSEventListener(
                 Program.twiggprsinterface.newgprsmessage, ref sockets, ref connectionId_2_socket);
 
-            // When the form is created start the listener
-            StartTCPListener();
+            // When the form is loaded start the listener: its window handles then exist, so the
+            // listener thread's UpdateTextBox calls are moved onto the UI thread.
+            this.Load += (sender, e) => StartTCPListener();
         }
 
 
@@ -136,14 +137,18 @@ namespace GPRSConnectionLayer
             UpdateTextBox(strRemoteIPPort);
 
             // Adds a record of current active connection
-            sockets.Add(connection);
-            connectionId++;
-            // A local copy keeps this thread's id fixed when later connections increment the
-            // shared field, e.g. after a second device gets 2, the first still tags its messages
-            // with 1.
-            ulong thisConnectionId = connectionId;
-            UpdateTextBox("***Add connectionId={0}"+connectionId);
-            connectionId_2_socket.Add(connectionId);
+            ulong thisConnectionId;
+            lock (sockets)  // Device threads add, remove and look up at the same time.
+            {
+                sockets.Add(connection);
+                connectionId++;
+                // A local copy keeps this thread's id fixed when later connections increment the
+                // shared field, e.g. after a second device gets 2, the first still tags its messages
+                // with 1.
+                thisConnectionId = connectionId;
+                UpdateTextBox("***Add connectionId={0}"+connectionId);
+                connectionId_2_socket.Add(connectionId);
+            }
 
             // Enter the main listening loop
             try
@@ -176,7 +181,7 @@ namespace GPRSConnectionLayer
                     UpdateTextBox("Number of bytes="+received);
                     // Only the bytes received in this read are decoded, so a message split across
                     // reads, or several in one read, is passed on as it arrived.
-                    string string_command = Encoding.UTF7.GetString(data, 0, received);
+                    string string_command = Encoding.ASCII.GetString(data, 0, received);
 
                     UpdateTextBox("Data=" + string_command);
 
@@ -223,15 +228,18 @@ namespace GPRSConnectionLayer
             // Matches by reference and uses the same index on both lists, which relies on them
             // staying parallel; the break also ends the foreach before it continues over the
             // modified list.
-            foreach (object sock in sockets)
+            lock (sockets)
             {
-                if (sock == (object)connection)
+                foreach (object sock in sockets)
                 {
-                    sockets.RemoveAt(index);
-                    connectionId_2_socket.RemoveAt(index);
-                    break;
+                    if (sock == (object)connection)
+                    {
+                        sockets.RemoveAt(index);
+                        connectionId_2_socket.RemoveAt(index);
+                        break;
+                    }
+                    index++;
                 }
-                index++;
             }
 
             UpdateTextBox("End of device thread" );

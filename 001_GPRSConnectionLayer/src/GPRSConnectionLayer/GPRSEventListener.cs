@@ -33,15 +33,18 @@ namespace GPRSConnectionLayer
             }
             // The device threads tag their messages with their id as a string.
             int index = 0;
-            foreach (object connection_id in connectionId_2_socket)
+            lock (sockets)  // Form1's device threads change both lists under the same lock.
             {
-                if (connection_id.ToString() == signal_params.gprsConnectionId)
+                foreach (object connection_id in connectionId_2_socket)
                 {
-                    Socket connection = (Socket)sockets[index];
-                    connection.Send(Encoding.ASCII.GetBytes(signal_params.gprsMessage));
-                    break;
+                    if (connection_id.ToString() == signal_params.gprsConnectionId)
+                    {
+                        Socket connection = (Socket)sockets[index];
+                        connection.Send(Encoding.ASCII.GetBytes(signal_params.gprsMessage));
+                        break;
+                    }
+                    index++;
                 }
-                index++;
             }
         }
     }
