@@ -11,14 +11,14 @@ namespace INTERFACE_EXAMPLES
 
         static void Main(string[] args)
         {
-            twiggprsinterface = new TWIG_GPRS_Interface.TWIGGPRSInterface(); 
+            twiggprsinterface = new TWIGGPRSInterface(); 
             
             twiggprsinterface_to_ui_api_example  = new TWIGGPRSInterface_to_UI_API_example();
             twiggprsinterface_to_gprs_api_example = new TWIGGPRSInterface_to_GPRS_API_example();
             
-            GPRS_to_TWIGGPRSInterface_API_example obj3 = new GPRS_to_TWIGGPRSInterface_API_example();
-            UI_to_TWIGGPRSInterface_API_example obj4 = new UI_to_TWIGGPRSInterface_API_example();
-            ConsoleKeyInfo key = Console.ReadKey();
+            new GPRS_to_TWIGGPRSInterface_API_example();
+            new UI_to_TWIGGPRSInterface_API_example();
+            Console.ReadKey();
         }
     }
 
@@ -34,9 +34,6 @@ namespace INTERFACE_EXAMPLES
         {
             Console.WriteLine(" ENTER TCP_Server: MessageReceiver");
             GPRS_SIGNAL_PARAMS signal_params = e.signal_params;
-            string signal = signal_params.signal;
-            string gprsConnectionId = signal_params.gprsConnectionId;
-            string gprsMessage = signal_params.gprsMessage;
             Console.WriteLine(" signal={0}, gprsConnectionId={1}, gprsMessage={2}", signal_params.signal,
                                                                                signal_params.gprsConnectionId,
                                                                                signal_params.gprsMessage);
@@ -49,7 +46,7 @@ namespace INTERFACE_EXAMPLES
         public TWIGGPRSInterface_to_GPRS_API_example()
         {
             Console.WriteLine("\n ENTER TWIGGPRSInterface_to_GPRS_API_example");
-            GPRSEventListener obj = new GPRSEventListener(Program.twiggprsinterface.newgprsmessage);
+            new GPRSEventListener(Program.twiggprsinterface.newgprsmessage);
             Console.WriteLine("\n EXIT TWIGGPRSInterface_to_GPRS_API_example");
         }
     }
@@ -102,20 +99,14 @@ namespace INTERFACE_EXAMPLES
         {
             Console.WriteLine(" *************TWIGGPRSInterface_UI_API_example: MessageReceiver ");
             UI_SIGNAL_PARAMS signal_params = e.signal_params;
-            string signal = signal_params.signal;
-            string gprsFixedDeviceId = signal_params.gprsFixedDeviceId;
-            string gprsUserDeviceId = signal_params.gprsUserDeviceId;
-            string mptpMessage, messageSentStatus;
-            switch (signal)
+            switch (signal_params.signal)
             {
                 case "NewMPTPMessageInd":
-                    mptpMessage = signal_params.mptpMessage;
                     Console.WriteLine(" signal={0}, gprsFixedDeviceId={1}, gprsUserDeviceId={2}, mptpMessage={3}",
                                         signal_params.signal, signal_params.gprsFixedDeviceId, 
                                         signal_params.gprsUserDeviceId, signal_params.mptpMessage); 
                     break;
                 case "SendMPTPMessageCnf":
-                    messageSentStatus = signal_params.mptpMessage;
                     Console.WriteLine(" signal={0}, gprsFixedDeviceId={1}, gprsUserDeviceId={2}, messageSentStatus={3}",
                         signal_params.signal, signal_params.gprsFixedDeviceId, 
                         signal_params.gprsUserDeviceId, signal_params.messageSentStatus);
@@ -133,7 +124,7 @@ namespace INTERFACE_EXAMPLES
         public TWIGGPRSInterface_to_UI_API_example()
         {
             Console.WriteLine(" *************UI_API: TWIGGPRSInterface_UI_API_example ");
-            UIEventListener obj = new UIEventListener(Program.twiggprsinterface.newuimessage);
+            new UIEventListener(Program.twiggprsinterface.newuimessage);
         }
     }
 }
