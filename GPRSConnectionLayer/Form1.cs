@@ -190,14 +190,14 @@ namespace GPRSConnectionLayer
                     
    
                     // Send the command to GPRS interface layer.
-                    GPRS_SIGNAL_PARAMS param1 = default(GPRS_SIGNAL_PARAMS);
-                    param1.signal              = "NewGPRSMessageInd";
-                    param1.gprsConnectionId    = thisConnectionId.ToString();
-                    param1.gprsMessage         = string_command;
+                    GPRS_SIGNAL_PARAMS signal_params = default(GPRS_SIGNAL_PARAMS);
+                    signal_params.signal              = "NewGPRSMessageInd";
+                    signal_params.gprsConnectionId    = thisConnectionId.ToString();
+                    signal_params.gprsMessage         = string_command;
 
                     // Called on this device thread, so the next Receive waits until the interface
                     // layer returns.
-                    Program.twiggprsinterface.GPRS_TO_TWIGGPRSInterfaceAPI(param1);
+                    Program.twiggprsinterface.GPRS_TO_TWIGGPRSInterfaceAPI(signal_params);
                 }
               
 
@@ -232,7 +232,7 @@ namespace GPRSConnectionLayer
             {
                 foreach (object sock in sockets)
                 {
-                    if (sock == (object)connection)
+                    if (sock == connection)
                     {
                         sockets.RemoveAt(index);
                         connectionId_2_socket.RemoveAt(index);
