@@ -210,8 +210,8 @@ namespace TWIG_GPRS_Interface
 
         private string CreateMessage(string mptpMessage, string term_code)
         {
-            string[] data_lines = { "BENR,0000,#",  mptpMessage, "#,", term_code, "," }; 
-            string gprsMessage = string.Concat(data_lines);
+            string[] message_parts = { "BENR,0000,#",  mptpMessage, "#,", term_code, "," }; 
+            string gprsMessage = string.Concat(message_parts);
             return gprsMessage;
         }
 
@@ -224,8 +224,8 @@ namespace TWIG_GPRS_Interface
 
             int crc = Checksum(gprsMessage);
             string crcString = Convert.ToString(crc, 10);
-            string[] data_lines = {gprsMessage, crcString}; 
-            gprsMessage = string.Concat(data_lines);
+            string[] message_parts = {gprsMessage, crcString}; 
+            gprsMessage = string.Concat(message_parts);
             TWIGGPRSInterface_TO_GPRSAPI(gprsConnectionId, gprsMessage);
         }
 
@@ -269,7 +269,6 @@ namespace TWIG_GPRS_Interface
 
             char[] delimeter2 = {','};
             string[] header_parts = part_split1[0].Split(delimeter2);
-            Console.WriteLine(" header_parts={0}", header_parts);
             Console.WriteLine(" header_parts={0}", string.Join(",", header_parts));
 
             Console.WriteLine(" message={0}", part_split1[1]);
