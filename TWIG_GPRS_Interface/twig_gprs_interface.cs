@@ -280,7 +280,7 @@ namespace TWIG_GPRS_Interface
 
             if (gprsMessage.Length > 0) 
             {
-                if ((part_count1 == 3) && (header_parts.Length > 3) && (post_part_count > 2)) 
+                if ((header_parts.Length > 3) && (post_part_count > 2)) 
                 {
                     header_id = header_parts[0];
                     code_key =  header_parts[1];
